@@ -71,12 +71,12 @@ namespace lsge
         }
 
         /// <summary>
-        /// Zeroes entries below diagonal k, so entry (i, j) is kept only when i &lt;= j + k. k = 0
+        /// Zeroes entries below diagonal k, so entry (i, j) is kept only when j - i &gt;= k. k = 0
         /// gives the upper triangle.
         /// </summary>
         public static Matrix triu(Matrix X, int k)
         {
-            int diag = k;
+            int diag = -k;
             Matrix result = X.Clone();
             for (int j = 0; j < result.ColumnCount; j++)
             {
