@@ -3,6 +3,7 @@
 // MathNet.Numerics 5.0.0.
 using System.Linq;
 using MathNet.Numerics.LinearAlgebra.Double;
+using MathNet.Numerics.LinearAlgebra.Factorization;
 
 namespace MathNet.Numerics.LinearAlgebra
 {
@@ -32,7 +33,7 @@ namespace MathNet.Numerics.LinearAlgebra
 
         public static Matrix CreateFromRows(Vector[] rows)
         {
-            return new Matrix(rows.Select(v => v.ToArray()).ToArray());
+            return new Matrix(DenseMatrix.OfRowArrays(rows.Select(v => v.ToArray()).ToArray()));
         }
 
         public static Matrix CreateFromColumns(Vector[] columns)
@@ -122,13 +123,18 @@ namespace MathNet.Numerics.LinearAlgebra
             return new Matrix(m.Inverse());
         }
 
+        /// <summary>
+        /// The thin SVD of an m x n matrix, m &gt;= n, taken from the SVD of its n x n R, so that no
+        /// m x m factor is built: A = QR and R = U S V' give A = (QU) S V'.
+        /// </summary>
         public SingularValueDecomposition SingularValueDecomposition
         {
             get
             {
-                var svd = m.Svd(true);
-                return new SingularValueDecomposition(
-                    new Matrix(DenseMatrix.OfDiagonalVector(svd.S)), new Matrix(svd.U), new Matrix(svd.VT.Transpose()));
+                QR<double> qr = m.QR(QRMethod.Thin);
+                Svd<double> svd = qr.R.Svd(true);
+                return new SingularValueDecomposition(new Matrix(DenseMatrix.OfDiagonalVector(svd.S)),
+                    new Matrix(qr.Q * svd.U), new Matrix(svd.VT.Transpose()));
             }
         }
 
@@ -145,7 +151,7 @@ namespace MathNet.Numerics.LinearAlgebra
                 {
                     a = a.Stack(new DenseMatrix(a.ColumnCount - a.RowCount, a.ColumnCount));
                 }
-                return new QRDecomposition(new Matrix(a.QR().R));
+                return new QRDecomposition(new Matrix(a.QR(QRMethod.Thin).R));
             }
         }
 

@@ -31,9 +31,12 @@ namespace MathNet.Numerics.LinearAlgebra
             get { return v[i]; }
         }
 
+        /// <summary>
+        /// The entries themselves, for the Matrix builders, which copy them.
+        /// </summary>
         internal double[] ToArray()
         {
-            return (double[])v.Clone();
+            return v;
         }
 
         /// <summary>
