@@ -566,7 +566,7 @@ namespace lsge
             Matrix scale = null;
             Matrix Grad, Gradient;
             Matrix FXn = null;
-            Matrix F, H, G, x1;
+            Matrix F, H, G, x1 = null;
             Matrix yy = null;
             R = null;
             GNlog = null;
@@ -613,8 +613,7 @@ namespace lsge
                 fguser(x1, userParams, out FXn, out Matrix Jn);
                 sg = FXn.Norm2();
                 gncc2(fx, sg, DX, G, scale, tol[0, 0], tol[1, 0], out F, out iconv, out SP, out SG);
-                // Once converged, x0 is left as is, so the step DX found in this iteration is
-                // applied once after the loop.
+                // Once converged, x0 is left as is, and the trial point x1 = x0 + DX is returned.
                 if (iconv != 1)
                 {
                     // lambda compares the actual change sg^2 - fx^2 with the predicted change yy.
@@ -633,9 +632,8 @@ namespace lsge
                 }
                 pprocm.Add(new Vector(new double[] { it, fx, SP, SG }));
             }
-            // The returned f comes from the trial point x1. On convergence this equals x0 + DX,
-            // which is the value returned in a.
-            a = x0 + DX;
+            // The returned a is the last trial point x1, whose residuals are returned in f.
+            a = x1;
             f = FXn;
             pprocm.Add(new Vector(new double[] { iconv, sg, 0, 0 }));
             GNlog = Matrix.CreateFromRows(pprocm.ToArray());

@@ -189,6 +189,16 @@ namespace lsge
             }
         }
 
+        /// <summary>
+        /// Residuals exp(-p) twice, which never reach zero, so every Gauss-Newton step is +1.
+        /// </summary>
+        static void Decay(Matrix p, object[] userParams, out Matrix f, out Matrix J)
+        {
+            double g = Math.Exp(-p[0, 0]);
+            f = Col(g, g);
+            J = Col(-g, -g);
+        }
+
         [Fact]
         public void Nlss11SolvesACallersProblem()
         {
@@ -207,6 +217,12 @@ namespace lsge
                 new object[] { T.Length }, out a, out f, out R, out GNlog));
             Assert.Throws<ArgumentException>(() => LeastSquares.nlss11(Col(1, 0), tol, Exponential,
                 new object[] { 1 }, out a, out f, out R, out GNlog));
+
+            // Zero tolerances run to the cap of 101 steps, and a is the point whose residuals are in f.
+            LeastSquares.nlss11(Col(0), Col(0, 0), Decay, null, out a, out f, out R, out GNlog);
+            Assert.Equal(0, GNlog[GNlog.RowCount - 1, 0]);
+            Assert.Equal(101, a[0, 0], 9);
+            Assert.Equal(1, f[0, 0] / Math.Exp(-a[0, 0]), 9);
         }
 
         [Fact]
