@@ -643,7 +643,7 @@ namespace lsge
         /// Convergence test. Each c entry is a ratio, and any ratio below 1 counts as passed.
         /// c[0..2] compare the scaled step, the change in |f| and the scaled gradient with powers
         /// of tolr, and all three must pass together. c[3] and c[4] compare |f| and the gradient
-        /// with thresholds built from Double.Epsilon and pass alone.
+        /// with thresholds built from the machine epsilon 2^-52 and pass alone.
         /// </summary>
         public static void gncc2(double f0, double f1, Matrix p, Matrix g, Matrix scale, double tolr, double scalef,
             out Matrix c, out int iconv, out double sp, out double sg)
@@ -660,7 +660,7 @@ namespace lsge
             c[0, 1] = Math.Abs(diff) / (tolr * scalef);
             c[0, 2] = sg / (Math.Pow(tolr, 0.7) * scalef);
 
-            double eps = Double.Epsilon;
+            double eps = Math.Pow(2, -52);
             c[0, 3] = f1 / (scalef * Math.Pow(eps, 0.7));
             c[0, 4] = sg / (Math.Pow(eps, 0.7) * scalef);
             if (c[0, 0] < 1 && c[0, 1] < 1 && c[0, 2] < 1)
