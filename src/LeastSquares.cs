@@ -41,7 +41,7 @@ namespace lsge
                     Math.Pow((inputPoints[i, 1] - origin[1, 0]), 2.0) +
                     Math.Pow((inputPoints[i, 2] - origin[2, 0]), 2.0));
             }
-            return sum /= inputPoints.RowCount;
+            return sum / inputPoints.RowCount;
         }
 
         /// <summary>
@@ -321,9 +321,8 @@ namespace lsge
             Matrix Xbar = X * Transpose(R0);
             // Bi is the start centre moved along the rotated z axis to the height of the centroid,
             // so the out-of-plane residuals start out centred.
-            Matrix x0bar2 = x0bar;
             double cx = cbar[2, 0] - x0bar[2, 0];
-            Matrix Bi = x0bar2 + cx * Matrix.CreateFromColumns(new Vector[] {
+            Matrix Bi = x0bar + cx * Matrix.CreateFromColumns(new Vector[] {
                 new Vector(new double[]{0,0,1})});
             // Points are expressed relative to Bi, which is why the solver starts from zero
             // offsets and angles.
@@ -554,7 +553,6 @@ namespace lsge
             int it = 0;
             double ddis = 0.01;
             List<Vector> pprocm = new List<Vector>();
-            fgProc fg = fguser;
             Matrix FX, J;
             Matrix DX = null;
             int nfval = 0;
@@ -572,7 +570,7 @@ namespace lsge
             GNlog = null;
             while (it < itstop && iconv == 0)
             {
-                fg(x0, userParams, out FX, out J);
+                fguser(x0, userParams, out FX, out J);
                 // Column norms of the first Jacobian fix the parameter scaling for the whole run,
                 // so later convergence tests compare steps in the same units.
                 if (it == 0)
@@ -712,8 +710,8 @@ namespace lsge
             // pout holds unit radial directions in the rotated plane, so its dot with each point
             // gives rxy.
             Matrix pout = Matrix.CreateFromColumns(new Vector[] { 
-                new Vector(ArrayDivide(x1, rxy).GetColumnVector(0)),
-                new Vector(ArrayDivide(x2, rxy).GetColumnVector(0)),
+                ArrayDivide(x1, rxy).GetColumnVector(0),
+                ArrayDivide(x2, rxy).GetColumnVector(0),
                 zero.GetColumnVector(0)  });
             Matrix difoutp = dot(mcoorddiff, pout, 2);
             difoutp -= new Matrix(difoutp.RowCount, difoutp.ColumnCount, k);

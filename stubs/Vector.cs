@@ -17,10 +17,6 @@ namespace MathNet.Numerics.LinearAlgebra
             v = (double[])entries.Clone();
         }
 
-        public Vector(Vector other) : this(other.v)
-        {
-        }
-
         public int Length
         {
             get { return v.Length; }
