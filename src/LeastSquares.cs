@@ -552,20 +552,20 @@ namespace lsge
             int iconv = 0;
             int it = 0;
             double ddis = 0.01;
-            List<Vector> pprocm = new List<Vector>();
+            List<Vector> logRows = new List<Vector>();
             Matrix FX, J;
             Matrix DX = null;
-            int nfval = 0;
+            int npar = 0;
             int NX;
             double fx;
-            double sg = 0;
+            double fx1 = 0;
             double SP;
             double SG;
             Matrix scale = null;
-            Matrix Grad, Gradient;
-            Matrix FXn = null;
+            Matrix RFX, JFX;
+            Matrix FX1 = null;
             Matrix F, H, G, x1 = null;
-            Matrix yy = null;
+            Matrix predicted = null;
             R = null;
             GNlog = null;
             while (it < itstop && iconv == 0)
@@ -575,9 +575,9 @@ namespace lsge
                 // so later convergence tests compare steps in the same units.
                 if (it == 0)
                 {
-                    nfval = J.ColumnCount;
-                    scale = new Matrix(nfval, 1, 0);
-                    for (int i = 0; i < nfval; i++)
+                    npar = J.ColumnCount;
+                    scale = new Matrix(npar, 1, 0);
+                    for (int i = 0; i < npar; i++)
                     {
                         scale[i, 0] = J.GetMatrix(0, J.RowCount - 1, i, i).Norm2();
                     }
@@ -593,31 +593,30 @@ namespace lsge
                 fx = FX.Norm2();
                 // A QR of [J | f] gives, in one decomposition, the triangular R of J and the first
                 // n rows of Q'f, held in F.
-                Gradient = new Matrix(J.RowCount, J.ColumnCount + FX.ColumnCount);
-                Gradient.SetMatrix(0, J.RowCount - 1, 0, J.ColumnCount - 1, J);
-                Gradient.SetMatrix(0, J.RowCount - 1, J.ColumnCount, J.ColumnCount + FX.ColumnCount - 1, FX);
-                Grad = Gradient.QRDecomposition.R;
-                R = Grad.GetMatrix(0, nfval - 1, 0, nfval - 1);
-                F = Grad.GetMatrix(0, nfval - 1, nfval, nfval);
+                JFX = new Matrix(J.RowCount, J.ColumnCount + FX.ColumnCount);
+                JFX.SetMatrix(0, J.RowCount - 1, 0, J.ColumnCount - 1, J);
+                JFX.SetMatrix(0, J.RowCount - 1, J.ColumnCount, J.ColumnCount + FX.ColumnCount - 1, FX);
+                RFX = JFX.QRDecomposition.R;
+                R = RFX.GetMatrix(0, npar - 1, 0, npar - 1);
+                F = RFX.GetMatrix(0, npar - 1, npar, npar);
                 // The Gauss-Newton step is DX = -R^-1 F, the least-squares solution of J*DX = -f.
                 H = (-R).Inverse();
                 DX = H * F;
-                // G = 2R'F is the gradient of |f|^2, and yy = G'DX is the predicted change along
-                // the step, which is negative for a descent step.
+                // G = 2R'F is the gradient of |f|^2, and G'DX is the predicted change along the step,
+                // which is negative for a descent step.
                 G = 2 * Transpose(R) * F;
-                yy = Transpose(G) * DX;
+                predicted = Transpose(G) * DX;
                 x1 = x0 + DX;
                 it++;
-                fguser(x1, userParams, out FXn, out Matrix Jn);
-                sg = FXn.Norm2();
-                gncc2(fx, sg, DX, G, scale, tol[0, 0], tol[1, 0], out F, out iconv, out SP, out SG);
+                fguser(x1, userParams, out FX1, out Matrix J1);
+                fx1 = FX1.Norm2();
+                gncc2(fx, fx1, DX, G, scale, tol[0, 0], tol[1, 0], out Matrix c, out iconv, out SP, out SG);
                 // Once converged, x0 is left as is, and the trial point x1 = x0 + DX is returned.
                 if (iconv != 1)
                 {
-                    // lambda compares the actual change sg^2 - fx^2 with the predicted change yy.
-                    // When it falls below ddis, the step is shortened to smu*DX, never below 1e-3
-                    // of it.
-                    double lambda = (new Matrix(1, 1, (sg - fx) * (sg + fx)) * yy.Inverse())[0, 0];
+                    // lambda compares the actual change fx1^2 - fx^2 with the predicted change. When
+                    // it falls below ddis, the step is shortened to smu*DX, never below 1e-3 of it.
+                    double lambda = (new Matrix(1, 1, (fx1 - fx) * (fx1 + fx)) * predicted.Inverse())[0, 0];
                     if (lambda < ddis)
                     {
                         double smu = Math.Max(1e-3, 1 / (2 * (1 - lambda)));
@@ -628,13 +627,13 @@ namespace lsge
                         x0 = x0 + DX;
                     }
                 }
-                pprocm.Add(new Vector(new double[] { it, fx, SP, SG }));
+                logRows.Add(new Vector(new double[] { it, fx, SP, SG }));
             }
             // The returned a is the last trial point x1, whose residuals are returned in f.
             a = x1;
-            f = FXn;
-            pprocm.Add(new Vector(new double[] { iconv, sg, 0, 0 }));
-            GNlog = Matrix.CreateFromRows(pprocm.ToArray());
+            f = FX1;
+            logRows.Add(new Vector(new double[] { iconv, fx1, 0, 0 }));
+            GNlog = Matrix.CreateFromRows(logRows.ToArray());
         }
         
         /// <summary>
