@@ -321,16 +321,16 @@ namespace lsge
             Matrix Xbar = X * Transpose(R0);
             // Bi is the start centre moved along the rotated z axis to the height of the centroid,
             // so the out-of-plane residuals start out centred.
-            double cx = cbar[2, 0] - x0bar[2, 0];
-            Matrix Bi = x0bar + cx * Matrix.CreateFromColumns(new Vector[] {
+            double dz = cbar[2, 0] - x0bar[2, 0];
+            Matrix Bi = x0bar + dz * Matrix.CreateFromColumns(new Vector[] {
                 new Vector(new double[]{0,0,1})});
             // Points are expressed relative to Bi, which is why the solver starts from zero
             // offsets and angles.
             Matrix Fid = Xbar - new Matrix(X.RowCount, 1, 1) * Transpose(Bi);
             Matrix ai = Matrix.CreateFromColumns(new Vector[] {
                 new Vector(new double[]{0,0,0,0,0,r0})});
-            Matrix di = Matrix.CreateFromColumns(new Vector[] { new Vector(new double[] { tolp, tolg }) });
-            nlss11(ai, di, fg3dcircle, new object[] { Fid, w }, out a, out Matrix eout, out R, out GNlog);
+            Matrix tol = Matrix.CreateFromColumns(new Vector[] { new Vector(new double[] { tolp, tolg }) });
+            nlss11(ai, tol, fg3dcircle, new object[] { Fid, w }, out a, out Matrix eout, out R, out GNlog);
             e = eout.GetMatrix(0, X.RowCount - 1, 0, 0);
             f = eout.GetMatrix(X.RowCount, 2 * X.RowCount - 1, 0, 0);
             d = ArrayPower(ArrayMultiply(e, e) + ArrayMultiply(f, f), 0.5);
@@ -712,18 +712,18 @@ namespace lsge
                 ArrayDivide(x1, rxy).GetColumnVector(0),
                 ArrayDivide(x2, rxy).GetColumnVector(0),
                 zero.GetColumnVector(0)  });
-            Matrix difoutp = dot(mcoorddiff, pout, 2);
-            difoutp -= new Matrix(difoutp.RowCount, difoutp.ColumnCount, k);
-            Matrix F1 = ArrayMultiply(w, difoutp);
+            Matrix radial = dot(mcoorddiff, pout, 2);
+            radial -= new Matrix(radial.RowCount, radial.ColumnCount, k);
+            Matrix F1 = ArrayMultiply(w, radial);
             Matrix F2 = new Matrix(m, 3);
             // F2 selects the z component, so its dot gives the axial offset.
             F2.SetMatrix(0, m - 1, 0, 1, new Matrix(m, 2, 0));
             F2.SetMatrix(0, m - 1, 2, 2, o);
-            Matrix poutp = dot(mcoorddiff, F2, 2);
-            poutp = ArrayMultiply(w, poutp);
-            f = new Matrix(F1.RowCount + poutp.RowCount, F1.ColumnCount);
+            Matrix axial = dot(mcoorddiff, F2, 2);
+            axial = ArrayMultiply(w, axial);
+            f = new Matrix(F1.RowCount + axial.RowCount, F1.ColumnCount);
             f.SetMatrix(0, F1.RowCount - 1, 0, F1.ColumnCount - 1, F1);
-            f.SetMatrix(F1.RowCount, F1.RowCount + poutp.RowCount - 1, 0, poutp.ColumnCount - 1, poutp);
+            f.SetMatrix(F1.RowCount, F1.RowCount + axial.RowCount - 1, 0, axial.ColumnCount - 1, axial);
             // Ju0 rows differentiate the radial residuals and Juw rows the axial ones. The columns
             // follow the order of a. The centre derivatives are the negated rotated axes projected
             // onto pout or onto z. The k column is -1 for radial rows and 0 for axial rows.
